@@ -1,0 +1,6 @@
+namespace ValleZa.Communication
+{
+    class CommunicationExceptions
+    {
+    }
+}
