@@ -86,6 +86,7 @@ namespace ValleZa.Communication
             {
                 this._RS232Comm = rs232Config;
                 this.serialPort = new SerialPort(this._RS232Comm.ComPort, (int)this._RS232Comm.BaudRate);
+                this.serialPort.DataReceived += this.SerialPortDataReceived;
 
                 this.ReadTimeOut = 2000;
                 this.Open();
@@ -125,6 +126,7 @@ namespace ValleZa.Communication
         }
 
         public CommunicationRS232(RS232Comm rS232Comm, bool p)
+            : this(rS232Comm)
         {
             this.rS232Comm = rS232Comm;
             this.p = p;
@@ -298,6 +300,12 @@ namespace ValleZa.Communication
 
         public void WaitForHandShake(ref byte[] handshake, int timeout = 0)
         {
+            WaitForHandShake(this, ref handshake, timeout);
+        }
+
+        /// <summary>Receives from a communication until its HandShake byte comes or the timeout passes</summary>
+        internal static void WaitForHandShake(ICommunication communication, ref byte[] handshake, int timeout)
+        {
             try
             {
                 Stopwatch st = null;
@@ -307,9 +315,9 @@ namespace ValleZa.Communication
                     st.Start();
                 }
 
-                while (handshake[0] != this.HandShake)
+                while (handshake[0] != communication.HandShake)
                 {
-                    handshake = this.Receive(0, 1);
+                    handshake = communication.Receive(0, 1);
                     Thread.Sleep(5);
                     if (st != null && st.ElapsedMilliseconds > timeout)
                     {
@@ -324,6 +332,26 @@ namespace ValleZa.Communication
 
         #endregion
         #region Helper Methods
+        /// <summary>Raises DataRecieved with the bytes that came, when someone is subscribed</summary>
+        private void SerialPortDataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            try
+            {
+                var handler = this.DataRecieved;
+                if (handler == null || this.serialPort.BytesToRead == 0)
+                {
+                    return;
+                }
+
+                var data = new byte[this.serialPort.BytesToRead];
+                Array.Resize(ref data, this.serialPort.Read(data, 0, data.Length));
+                handler(this, e, data);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         /// <summary>Function to check RS232 communication </summary>
         /// <param name="rs232Config"></param>
         /// <param name="pingMessage"></param>

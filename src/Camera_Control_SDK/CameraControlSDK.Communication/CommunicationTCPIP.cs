@@ -64,7 +64,7 @@ namespace ValleZa.Communication
         /// <inheritdoc cref="ICommunication.IsOpened" />
         public bool IsOpened()
         {
-            return false;
+            return (this.clientSocket != null && this.clientSocket.Connected) ? true : false;
         }
         #endregion
         #region Implementation of ICommunication
