@@ -68,6 +68,8 @@ namespace ValleZa.Communication.Tests
             camera.Write(new byte[] { 3, 4, 5 }, 0, 3);
             Assert.True(SpinWait.SpinUntil(() => link.BytesToRead == 3, 2000));
             Assert.Equal(new byte[] { 3, 4, 5 }, link.Receive(0, 3));
+            camera.Write(new byte[] { 7 }, 0, 1);
+            Assert.Equal(new byte[] { 0, 7 }, link.Receive(1, 1));
             Assert.Null(link.Receive(0, 1));
             link.Close();
         }
@@ -112,6 +114,7 @@ namespace ValleZa.Communication.Tests
             Assert.Equal(found ? Enum.GetValues(typeof(BaudRate)).Length : 0, devices.Count);
             Assert.All(devices, device => Assert.Equal(Port, device.ComPort));
             Assert.Equal(BaudRate.BR19200, CommunicationRS232.ConvertBaudRateFromIntToInt(19200));
+            Assert.Equal(BaudRate.BR115200, CommunicationRS232.ConvertBaudRateFromIntToInt(115200));
         }
 
         [Fact]

@@ -36,6 +36,8 @@ namespace ValleZa.Communication.Tests
             camera.GetStream().Write(new byte[] { 3, 4, 5 });
             Assert.True(SpinWait.SpinUntil(() => link.BytesToRead == 3, 2000));
             Assert.Equal(new byte[] { 3, 4, 5 }, link.Receive(0, 3));
+            camera.GetStream().Write(new byte[] { 7 });
+            Assert.Equal(new byte[] { 0, 7 }, link.Receive(1, 1));
             Assert.True(link.Close());
             Assert.False(link.IsOpened());
             Assert.False(link.Send(new byte[] { 1 }));

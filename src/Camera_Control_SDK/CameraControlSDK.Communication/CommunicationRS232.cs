@@ -143,6 +143,10 @@ namespace ValleZa.Communication
         {
             switch (baudRate)
             {
+                case 2400:
+                    return BaudRate.BR2400;
+                case 4800:
+                    return BaudRate.BR4800;
                 case 9600:
                     return BaudRate.BR9600;
                 case 19200:
@@ -151,6 +155,8 @@ namespace ValleZa.Communication
                     return BaudRate.BR38400;
                 case 57600:
                     return BaudRate.BR57600;
+                case 115200:
+                    return BaudRate.BR115200;
                 default:
                     return BaudRate.BR57600;
             }
@@ -257,7 +263,7 @@ namespace ValleZa.Communication
         {
             try
             {
-                var buffer = new byte[length];
+                var buffer = new byte[offset + length];
                 int totalBytesRead = 0;
                 do
                 {

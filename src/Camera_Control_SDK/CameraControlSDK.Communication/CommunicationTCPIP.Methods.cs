@@ -76,7 +76,7 @@ namespace ValleZa.Communication
             {
                 this.clientSocket.ReceiveTimeout = this.ReadTimeOut;
                 var stream = this.clientSocket.GetStream();
-                var buffer = new byte[length];
+                var buffer = new byte[offset + length];
                 int totalBytesRead = 0;
                 do
                 {
