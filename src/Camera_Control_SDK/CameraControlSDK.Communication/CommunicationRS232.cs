@@ -184,18 +184,17 @@ namespace ValleZa.Communication
 
         public static List<RS232Comm> DetectConnectedDevices(byte[] pingMessage, int readTimeout)
         {
-            var pair = new List<CommunicationRS232.RS232Comm>();
-            foreach (var madType in Enum.GetValues(typeof(BaudRate)))
+            var devices = new List<CommunicationRS232.RS232Comm>();
+            foreach (BaudRate baudRate in Enum.GetValues(typeof(BaudRate)))
             {
                 foreach (var portName in System.IO.Ports.SerialPort.GetPortNames())
                 {
-                    var castedMadType = (BaudRate)madType;
-                    var comm = new RS232Comm(portName,castedMadType);
+                    var comm = new RS232Comm(portName, baudRate);
                     try
                     {
                         if (CheckConnectivity(comm, pingMessage, readTimeout))
                         {
-                            pair.Add(comm);
+                            devices.Add(comm);
                         }
                     }
                     catch (Exception)
@@ -205,7 +204,7 @@ namespace ValleZa.Communication
                 }
             }
 
-            return pair;
+            return devices;
         }
 
         public static bool IsComPortExists(string comPort)
