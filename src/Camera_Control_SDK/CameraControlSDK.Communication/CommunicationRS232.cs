@@ -221,7 +221,7 @@ namespace ValleZa.Communication
 
         public bool IsOpened()
         {
-            return (this.serialPort != null && this.serialPort.IsOpen) ? true : false;
+            return this.serialPort != null && this.serialPort.IsOpen;
         }
 
         /// <inheritdoc cref="ICommunication.Open" />

@@ -64,7 +64,7 @@ namespace ValleZa.Communication
         /// <inheritdoc cref="ICommunication.IsOpened" />
         public bool IsOpened()
         {
-            return (this.clientSocket != null && this.clientSocket.Connected) ? true : false;
+            return this.clientSocket != null && this.clientSocket.Connected;
         }
         #endregion
         #region Implementation of ICommunication
